@@ -13,7 +13,7 @@ public class Encryption64
 		try
 		{
 			byte[] key = Encoding.UTF8.GetBytes(sEncryptionKey);
-			byte[] input = Convert.FromBase64String(stringToDecrypt.Replace(" ", "+"));
+			byte[] input = Convert.FromBase64String(stringToDecrypt);
 			using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
 			using (MemoryStream ms = new MemoryStream())
 			{
