@@ -50,7 +50,7 @@ public partial class UpSale : System.Web.UI.Page
 				{
 					Encryption64 oDecrypt = new Encryption64();
 
-					sTmpVisitID = oDecrypt.Decrypt(sVisitID, "#!$z73@*");
+					sTmpVisitID = oDecrypt.Decrypt(sVisitID, Functions.GetAppSettingValue("DESKey"));
 
 					if (Information.IsNumeric(sTmpVisitID))
 					{
@@ -103,7 +103,7 @@ public partial class UpSale : System.Web.UI.Page
 			if (soid.Length > 0)
 			{
 				Encryption64 oDecrypt = new Encryption64();
-				ViewState["iOrderID"] = oDecrypt.Decrypt(soid, "#!$z73@*");
+				ViewState["iOrderID"] = oDecrypt.Decrypt(soid, Functions.GetAppSettingValue("DESKey"));
 
 				if (Information.IsNumeric(ViewState["iOrderID"]))
 				{
@@ -128,7 +128,7 @@ public partial class UpSale : System.Web.UI.Page
 			#endregion
 
 			#region try to read order id from query string
-			ViewState["extOrderID"] = 0;
+			ViewState["extOrderID"] = string.Empty;
 
 			string sExternalOrderID = string.Empty;
 
@@ -138,7 +138,7 @@ public partial class UpSale : System.Web.UI.Page
 				{
 					sExternalOrderID = Request.QueryString["eoid"];
 					Encryption64 oDecrypt = new Encryption64();
-					ViewState["extOrderID"] = oDecrypt.Decrypt(sExternalOrderID, "#!$z73@*");
+					ViewState["extOrderID"] = oDecrypt.Decrypt(sExternalOrderID, Functions.GetAppSettingValue("DESKey"));
 				}
 			}
 			#endregion
@@ -233,7 +233,7 @@ public partial class UpSale : System.Web.UI.Page
 						long iInvoiceDetailID = Functions.InsertNewInvoiceDetail(iOrderID, iProductID, sProductName, CRMExternalOrderID );
 						if (iInvoiceDetailID <= 0)
 						{
-							this.Page.ClientScript.RegisterStartupScript(this.GetType(), "ddd333", "alert('An error occurred while trying to process your order. Please try again.');", true);
+							sErrMsg = "An error occurred while trying to process your order. Please try again.";
 							Functions.SendException(System.IO.Path.GetFileName(HttpContext.Current.Request.Url.AbsolutePath), 0, new Exception(), "Insert invoice detail not success!");
 						}
 					} 
@@ -269,7 +269,7 @@ public partial class UpSale : System.Web.UI.Page
 			if (Request.QueryString.GetKey(i) != "vid" && Request.QueryString.GetKey(i) != "fpid"
 				&& Request.QueryString.GetKey(i) != "oid" && Request.QueryString.GetKey(i) != "eoid")
 			{
-				sURL += "&" + Request.QueryString.GetKey(i) + "=" + Request.QueryString.Get(i);
+				sURL += "&" + Request.QueryString.GetKey(i) + "=" + HttpUtility.UrlEncode(Request.QueryString.Get(i));
 			}
 		}
 		#endregion
@@ -343,7 +343,7 @@ public partial class UpSale : System.Web.UI.Page
 
 						if (iInvoiceDetailID <= 0)
 						{
-							this.Page.ClientScript.RegisterStartupScript(this.GetType(), "ddd333", "alert('An error occurred while trying to process your order. Please try again.');", true);
+							sErrMsg = "An error occurred while trying to process your order. Please try again.";
 							Functions.SendException(System.IO.Path.GetFileName(HttpContext.Current.Request.Url.AbsolutePath), 0, new Exception(), "Insert invoice detail not success!");
 						}
 					} 
@@ -379,7 +379,7 @@ public partial class UpSale : System.Web.UI.Page
 			if (Request.QueryString.GetKey(i) != "vid" && Request.QueryString.GetKey(i) != "fpid"
 				&& Request.QueryString.GetKey(i) != "oid" && Request.QueryString.GetKey(i) != "eoid")
 			{
-				sURL += "&" + Request.QueryString.GetKey(i) + "=" + Request.QueryString.Get(i);
+				sURL += "&" + Request.QueryString.GetKey(i) + "=" + HttpUtility.UrlEncode(Request.QueryString.Get(i));
 			}
 		}
 		#endregion
@@ -514,7 +514,7 @@ public partial class UpSale : System.Web.UI.Page
                 if (Request.QueryString.GetKey(i) != "vid" && Request.QueryString.GetKey(i) != "fpid"
                     && Request.QueryString.GetKey(i) != "oid" && Request.QueryString.GetKey(i) != "eoid")
                 {
-                    sURL += "&" + Request.QueryString.GetKey(i) + "=" + Request.QueryString.Get(i);
+                    sURL += "&" + Request.QueryString.GetKey(i) + "=" + HttpUtility.UrlEncode(Request.QueryString.Get(i));
                 }
             }
             #endregion
