@@ -498,8 +498,6 @@ public partial class UpSale : System.Web.UI.Page
     {
         String sURL = "";
 
-        Encryption64 oDecrypt = new Encryption64();
-
             #region create url with all parameters
             sURL = "thank.aspx?fpid=" + iPageID.ToString() +
                 "&vid=" + HttpUtility.UrlEncode(Request.QueryString["vid"]) +
