@@ -107,19 +107,16 @@ public partial class UpSale : System.Web.UI.Page
 
 				if (Information.IsNumeric(ViewState["iOrderID"]))
 				{
-					DataTable dt = new DataTable();
-					dt = Functions.GetOrderInfo(Convert.ToInt32(ViewState["iOrderID"]));
+					DataTable dt = Functions.GetOrderInfo(Convert.ToInt32(ViewState["iOrderID"]));
 
 					if (dt.Rows.Count > 0)
 					{
-						DataTable dtInfo = new DataTable();
-						dtInfo = Functions.GetBillingInfoByVisit(Convert.ToInt32(ViewState["VisitID"]));
+						DataTable dtInfo = Functions.GetBillingInfoByVisit(Convert.ToInt32(ViewState["VisitID"]));
 
 						if (dtInfo.Rows.Count > 0)
 						{
-							string cc = null;
 							EncryptionRC4 oRCDecrypt = new EncryptionRC4();
-							cc = oRCDecrypt.Decrypt(dtInfo.Rows[0]["UserIDKey"].ToString(), oRCDecrypt.EncKey);
+							string cc = oRCDecrypt.Decrypt(dtInfo.Rows[0]["UserIDKey"].ToString(), oRCDecrypt.EncKey);
 							string last4Digit = Strings.Right(cc, 4);
 						}
 					}
@@ -153,8 +150,7 @@ public partial class UpSale : System.Web.UI.Page
 			if (ViewState["VisitID"].ToString() != "0")
 			{
 
-				DataTable dt = new DataTable();
-				dt = Functions.GetVisitInfo(Convert.ToInt32(ViewState["VisitID"]));
+				DataTable dt = Functions.GetVisitInfo(Convert.ToInt32(ViewState["VisitID"]));
 
 				if (dt.Rows.Count > 0)
 				{
@@ -443,8 +439,7 @@ public partial class UpSale : System.Web.UI.Page
 				strResult = ViewState["TriesOverLimit"].ToString();
 			}
 
-            DataTable visitDt = new DataTable();
-            visitDt = Functions.GetVisitInfo(Convert.ToInt32(ViewState["VisitID"]));
+            DataTable visitDt = Functions.GetVisitInfo(Convert.ToInt32(ViewState["VisitID"]));
             
 			if (strResult.Length == 0)
 			{
